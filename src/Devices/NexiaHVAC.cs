@@ -97,8 +97,8 @@ namespace SOLNOTEC.Devices
             // Change detection compares this text, so a field left out here never triggers an
             // update.
             return string.Format(
-                "Name:{0}\r\nzoneApi:{1}\r\nheatApi:{2}\r\ncoolApi:{3}\r\nfanApi:{4}\r\nrunMode:{5}\r\npreset:{6}\r\nemergencyHeat:{7}\r\nhumidity:{8}\r\nisAvailable:{9}\r\nstatus:{10}",
-                base.ToString(), zoneApi, heatApi, coolApi, fanApi, runMode, preset, emergencyHeat, humidity, isAvailable, status);
+                "Name:{0}\r\nzoneApi:{1}\r\nheatApi:{2}\r\ncoolApi:{3}\r\nfanApi:{4}\r\nrunMode:{5}\r\npreset:{6}\r\nemergencyHeat:{7}\r\nhumidity:{8}\r\nisAvailable:{9}\r\nstatus:{10}\r\ncurrentTemp:{11}",
+                base.ToString(), zoneApi, heatApi, coolApi, fanApi, runMode, preset, emergencyHeat, humidity, isAvailable, status, currentTemp);
         }
 
         internal static string ValueText(JObject thermostatResponse, JObject zoneResponse)
@@ -446,7 +446,7 @@ namespace SOLNOTEC.Devices
             // "off" here first.
             if (emergencySetting != null && auxRequested != emergencyHeat && !zoneValue.Equals(SOLNOTECNexia.cEndpointEmergencyHeat, StringComparison.OrdinalIgnoreCase))
             {
-                controller.SendCommand(this, SOLNOTECNexia.cCommandEmergencyHeat,
+                controller.Action(this, SOLNOTECNexia.cCommandEmergencyHeat,
                     ActionUrl(emergencySetting, Array.Empty<string>()) ?? ThermostatUrl(SOLNOTECNexia.cSettingEmergencyHeat),
                     ActionMethod(emergencySetting, Array.Empty<string>()),
                     new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, auxRequested ? SOLNOTECNexia.cStateOn : SOLNOTECNexia.cStateOff } });
@@ -461,7 +461,7 @@ namespace SOLNOTEC.Devices
             }
 
             JObject zoneMode = ZoneModeRestriction();
-            controller.SendCommand(this, SOLNOTECNexia.cEndpointMode,
+            controller.Action(this, SOLNOTECNexia.cEndpointMode,
                 ActionUrl(zoneMode, new string[] { SOLNOTECNexia.cActionZoneMode }) ?? ZoneUrl(SOLNOTECNexia.cEndpointZoneMode),
                 ActionMethod(zoneMode, new string[] { SOLNOTECNexia.cActionZoneMode }),
                 new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, zoneValue } });
@@ -476,7 +476,7 @@ namespace SOLNOTEC.Devices
             }
 
             JObject fanSetting = ResolveLevel(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences);
-            controller.SendCommand(this, SOLNOTECNexia.cCommandFanMode,
+            controller.Action(this, SOLNOTECNexia.cCommandFanMode,
                 ActionUrl(fanSetting, new string[] { SOLNOTECNexia.cActionFanMode }) ?? ThermostatUrl(SOLNOTECNexia.cEndpointFan),
                 ActionMethod(fanSetting, new string[] { SOLNOTECNexia.cActionFanMode }),
                 new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, fanValue } });
@@ -495,7 +495,7 @@ namespace SOLNOTEC.Devices
                 JObject scheduling = SchedulingStateRestriction();
                 // If the schedule or hold change is not accepted, the preset is left alone. The
                 // reset below relies on preset from the last applied state, not on a fresh read.
-                if (!controller.SendCommand(this, command,
+                if (!controller.Action(this, command,
                     ActionUrl(scheduling, new string[] { SOLNOTECNexia.cActionScheduleState }) ?? ZoneUrl(SOLNOTECNexia.cEndpointScheduleStateToggle),
                     ActionMethod(scheduling, new string[] { SOLNOTECNexia.cActionScheduleState }),
                     new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, smartValue } }))
@@ -506,7 +506,7 @@ namespace SOLNOTEC.Devices
                 if (preset > 0)
                 {
                     JObject presetSetting = DeviceStatusRestriction(SOLNOTECNexia.cEndpointScheduleState);
-                    controller.SendCommand(this, SOLNOTECNexia.cCommandPreset,
+                    controller.Action(this, SOLNOTECNexia.cCommandPreset,
                         ActionUrl(presetSetting, Array.Empty<string>()) ?? ZoneUrl(SOLNOTECNexia.cEndpointScheduleState),
                         ActionMethod(presetSetting, Array.Empty<string>()),
                         new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, 0 } });
@@ -518,7 +518,7 @@ namespace SOLNOTEC.Devices
             // text.
             object presetValue = int.TryParse(smartValue, out int numericPreset) ? (object)numericPreset : smartValue;
             JObject schedulePreset = DeviceStatusRestriction(SOLNOTECNexia.cEndpointScheduleState);
-            controller.SendCommand(this, SOLNOTECNexia.cCommandPreset,
+            controller.Action(this, SOLNOTECNexia.cCommandPreset,
                 ActionUrl(schedulePreset, Array.Empty<string>()) ?? ZoneUrl(SOLNOTECNexia.cEndpointScheduleState),
                 ActionMethod(schedulePreset, Array.Empty<string>()),
                 new Dictionary<string, object> { { SOLNOTECNexia.cAPIOnOffValue, presetValue } });

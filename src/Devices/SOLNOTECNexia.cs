@@ -688,7 +688,7 @@ namespace SOLNOTEC.Devices
         private void DeviceRead(JObject remoteData, JObject remoteFn)
         {
             NexiaHVAC device;
-            string key = NexiaHVAC.DeviceKey(remoteData, remoteFn);
+            string key = NexiaHVAC.ValueText(remoteData, remoteFn);
             onConsole?.Invoke("SOLNOTECNexia.DeviceRead.key=" + key);
             // An empty key means the record cannot be matched to a device, so nothing is added.
             if (key.Length == 0)
@@ -711,7 +711,7 @@ namespace SOLNOTEC.Devices
             }
 
             // Applies the remote function data to the new or existing device
-            bool changed = device.Update(remoteData, remoteFn);
+            bool changed = device.ApplyState(remoteData, remoteFn);
 
             // A new device is reported only through onAdd, even when Update also reported a
             // change.
@@ -744,7 +744,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
                 if (payload["success"] != null && device != null &&
-                    device.Update(null, payload))
+                    device.ApplyState(null, payload))
                 {
                     onUpdate?.Invoke(device);
                     return;

@@ -15,7 +15,7 @@ namespace SOLNOTEC.Tests
 
         private static (double, double) Setpoints(CloudSession s, int zone)
         {
-            JToken status = JToken.Parse(s.CloudRecord(zone)["zone_status"].ToJsonString());
+            System.Text.Json.Nodes.JsonNode status = s.CloudRecord(zone)["zone_status"];
             return ((double)status["heat_setpoint"], (double)status["cool_setpoint"]);
         }
 

@@ -218,8 +218,8 @@ namespace SOLNOTEC.Devices
                     }
                     // A null or unrecognised brand opens a Nexia session.
                     root = Brands.ContainsKey(brand ?? string.Empty) ? brand : cNexia;
-                    // When same is true and read is true (a repeat Link), the refusal and backoff
-                    // are cleared. A Retry of the same account leaves them as they are.
+                    // When same is true (a repeat Link or a Retry), the refusal and backoff are
+                    // cleared.
                     bool same = _opening && root == _brand && user == _username && pass == _password;
                     // Chooses and announces the session credentials
                     if (!same)
@@ -228,7 +228,7 @@ namespace SOLNOTEC.Devices
                         _refuseUntil = DateTime.MinValue;
                         ApplyToken(token, user);
                     }
-                    else if (read)
+                    else
                     {
                         _refused = false;
                         _refuseUntil = DateTime.MinValue;
@@ -341,11 +341,14 @@ namespace SOLNOTEC.Devices
 
             Cancel();
             CancelRecover();
-            _opening = false;
-            if (_api != null)
+            lock (_syncRoot)
             {
-                _api.Dispose();
-                _api = null;
+                _opening = false;
+                if (_api != null)
+                {
+                    _api.Dispose();
+                    _api = null;
+                }
             }
 
             isLinked = false;
@@ -384,7 +387,7 @@ namespace SOLNOTEC.Devices
             {
                 return true;
             }
-            // Only a new Link or a changed account clears this flag.
+            // Only a Link or a Retry clears this flag.
             if (_refused)
             {
                 onInvalidLogin?.Invoke();

@@ -141,12 +141,14 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Login_RefusalHoldsUntilTheNextLinkAndNoAnswerBacksOff()
+        public void Login_RefusalAndNoAnswerBackoffHoldUntilTheProgramRetries()
         {
             using CloudSession s = new CloudSession();
             s.Link("wrong");
+            s.Nexia.Poll();
             Assert.False(s.Nexia.Retry());
             Assert.True(s.Nexia.isRefused);
+            Assert.Equal(2, s.Errors.Count(error => error.Contains("login refused")));
             Assert.True(s.Link());
 
             using CloudSession down = new CloudSession();
@@ -154,9 +156,9 @@ namespace SOLNOTEC.Tests
             Assert.False(down.Link());
             Assert.False(down.Nexia.isRefused);
             down.Cloud = CloudSession.StartCloud();
-            Assert.False(down.Nexia.Retry());
+            down.Nexia.Poll();
             Assert.Empty(down.Tokens);
-            Assert.True(down.Link());
+            Assert.True(down.Nexia.Retry());
         }
     }
 }

@@ -146,7 +146,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(string.Format("SOLNOTECNexia.Link(brand={0}, username={1}, pollingSeconds={2})",
                 brand, username, pollingSeconds));
-            return OpenSession(brand, username, password, token, true);
+            return OpenSession(brand, username, password, token);
         }
 
         // Program-initiated retry that resets auto-retry backoff window
@@ -157,13 +157,13 @@ namespace SOLNOTEC.Devices
             {
                 return false;
             }
-            return OpenSession(_brand, _username, _password, token, false);
+            return OpenSession(_brand, _username, _password, token);
         }
 
-        private bool OpenSession(string brand, string username, string password, string token, bool read)
+        private bool OpenSession(string brand, string username, string password, string token)
         {
-            onConsole?.Invoke(string.Format("SOLNOTECNexia.OpenSession(brand={0}, username={1}, read={2})",
-                brand, username, read));
+            onConsole?.Invoke(string.Format("SOLNOTECNexia.OpenSession(brand={0}, username={1})",
+                brand, username));
             if (_disposed)
             {
                 return false;
@@ -218,20 +218,14 @@ namespace SOLNOTEC.Devices
                     }
                     // A null or unrecognised brand opens a Nexia session.
                     root = Brands.ContainsKey(brand ?? string.Empty) ? brand : cNexia;
-                    // When same is true (a repeat Link or a Retry), the refusal and backoff are
-                    // cleared.
                     bool same = _opening && root == _brand && user == _username && pass == _password;
+                    // Every Link and Retry clears the refusal and backoff.
+                    _refused = false;
+                    _refuseUntil = DateTime.MinValue;
                     // Chooses and announces the session credentials
                     if (!same)
                     {
-                        _refused = false;
-                        _refuseUntil = DateTime.MinValue;
                         ApplyToken(token, user);
-                    }
-                    else
-                    {
-                        _refused = false;
-                        _refuseUntil = DateTime.MinValue;
                     }
 
                     // Stale location IDs only matter to the same account

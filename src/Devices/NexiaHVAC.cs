@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
             this.zoneRootResponse = zoneRootResponse;
             thermostatId = thermostatRootResponse?[SOLNOTECNexia.cId]?.ToString() ?? string.Empty;
 
-            ID = ValueText(thermostatRootResponse, zoneRootResponse);
+            ID = DeviceKey(thermostatRootResponse, zoneRootResponse);
             Manufacturer = "Trane";
             Model = FirstAvailableText(thermostatRootResponse, "model") ?? "Nexia";
             SerialNumber = FirstAvailableText(thermostatRootResponse, "serial_number") ?? thermostatId;
@@ -101,7 +101,7 @@ namespace SOLNOTEC.Devices
                 base.ToString(), zoneApi, heatApi, coolApi, fanApi, runMode, preset, emergencyHeat, humidity, isAvailable, status, currentTemp);
         }
 
-        internal static string ValueText(JObject thermostatResponse, JObject zoneResponse)
+        internal static string DeviceKey(JObject thermostatResponse, JObject zoneResponse)
         {
             JToken raw = zoneResponse?[SOLNOTECNexia.cId];
             if (raw == null)

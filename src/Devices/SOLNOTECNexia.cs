@@ -685,7 +685,7 @@ namespace SOLNOTEC.Devices
         private void DeviceRead(JObject remoteData, JObject remoteFn)
         {
             NexiaHVAC device;
-            string key = NexiaHVAC.ValueText(remoteData, remoteFn);
+            string key = NexiaHVAC.DeviceKey(remoteData, remoteFn);
             onConsole?.Invoke("SOLNOTECNexia.DeviceRead.key=" + key);
             // An empty key means the record cannot be matched to a device, so nothing is added.
             if (key.Length == 0)

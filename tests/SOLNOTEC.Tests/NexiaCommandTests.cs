@@ -107,10 +107,10 @@ namespace SOLNOTEC.Tests
         public void ValueText_ToDouble_Round_AndFlatten()
         {
             JObject thermostat = JObject.Parse("{'id':123}");
-            Assert.Equal("123_1", NexiaHVAC.ValueText(thermostat, JObject.Parse("{'id':1}")));
-            Assert.Equal("300", NexiaHVAC.ValueText(thermostat, JObject.Parse("{'id':300}")));
-            Assert.Equal("z9", NexiaHVAC.ValueText(thermostat, JObject.Parse("{'id':'z9'}")));
-            Assert.Equal(string.Empty, NexiaHVAC.ValueText(thermostat, new JObject()));
+            Assert.Equal("123_1", NexiaHVAC.DeviceKey(thermostat, JObject.Parse("{'id':1}")));
+            Assert.Equal("300", NexiaHVAC.DeviceKey(thermostat, JObject.Parse("{'id':300}")));
+            Assert.Equal("z9", NexiaHVAC.DeviceKey(thermostat, JObject.Parse("{'id':'z9'}")));
+            Assert.Equal(string.Empty, NexiaHVAC.DeviceKey(thermostat, new JObject()));
 
             Assert.Equal(72.5, NexiaHVAC.ToDouble("72.5"));
             Assert.Equal(5, NexiaHVAC.ToDouble(5));

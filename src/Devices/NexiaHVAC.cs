@@ -168,7 +168,7 @@ namespace SOLNOTEC.Devices
             {
                 modes.Add(cAux, getZone(SOLNOTECNexia.cEndpointEmergencyHeat));
             }
-            else if (getZone(SOLNOTECNexia.cEndpointHeat) != null && ResolveLevel(SOLNOTECNexia.cSettingEmergencyHeat) != null)
+            else if (getZone(SOLNOTECNexia.cEndpointHeat) != null && ThermostatSetting(SOLNOTECNexia.cSettingEmergencyHeat) != null)
             {
                 // Emergency heat is a separate thermostat setting here: expose the
                 // Aux Heat command and map it to the advertised heat zone mode.
@@ -177,7 +177,7 @@ namespace SOLNOTEC.Devices
 
             // Duplicate labels keep the first option, since Dictionary.Add would throw on a
             // repeated key.
-            JObject fanRestriction = ResolveLevel(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences);
+            JObject fanRestriction = ThermostatSetting(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences);
             foreach (var value in SelectableValues(fanRestriction))
             {
                 if (!fanModes.ContainsKey(value.Key))
@@ -290,7 +290,7 @@ namespace SOLNOTEC.Devices
             return FirstAvailableObject(thermostatRootResponse?[SOLNOTECNexia.cApiRestrictions], SOLNOTECNexia.cName, endpoint);
         }
 
-        private JObject ResolveLevel(string endpoint)
+        private JObject ThermostatSetting(string endpoint)
         {
             return FirstAvailableObject(thermostatRootResponse?[SOLNOTECNexia.cApiSettings], SOLNOTECNexia.cApiDeviceStatus, endpoint);
         }
@@ -302,7 +302,7 @@ namespace SOLNOTEC.Devices
             // zone-mode endpoint goes by the setting endpoint name.
             if (deviceStatuses == null || deviceStatuses.Count == 0)
             {
-                return ResolveLevel(endpoint == SOLNOTECNexia.cEndpointZoneMode ? SOLNOTECNexia.cEndpointSetting : endpoint);
+                return ThermostatSetting(endpoint == SOLNOTECNexia.cEndpointZoneMode ? SOLNOTECNexia.cEndpointSetting : endpoint);
             }
             return FirstAvailableObject(deviceStatuses, SOLNOTECNexia.cApiDeviceStatus, endpoint);
         }
@@ -313,7 +313,7 @@ namespace SOLNOTEC.Devices
             // the thermostat's mode setting.
             return DeviceStatusRestriction(SOLNOTECNexia.cEndpointZoneMode)
                 ?? ZoneRestriction(SOLNOTECNexia.cFeatureZoneMode)
-                ?? ResolveLevel(SOLNOTECNexia.cEndpointMode);
+                ?? ThermostatSetting(SOLNOTECNexia.cEndpointMode);
         }
 
         private JObject SchedulingStateRestriction()
@@ -439,7 +439,7 @@ namespace SOLNOTEC.Devices
             }
 
             bool auxRequested = mode == cAux;
-            JObject emergencySetting = ResolveLevel(SOLNOTECNexia.cSettingEmergencyHeat);
+            JObject emergencySetting = ThermostatSetting(SOLNOTECNexia.cSettingEmergencyHeat);
             // Emergency heat is toggled through its own setting only when that setting exists, the
             // requested state differs from the reported one, and the zone value is not the
             // emergency-heat zone mode itself. Leaving Aux Heat for any other mode therefore sends
@@ -475,7 +475,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            JObject fanSetting = ResolveLevel(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences);
+            JObject fanSetting = ThermostatSetting(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences);
             controller.Action(this, SOLNOTECNexia.cCommandFanMode,
                 ActionUrl(fanSetting, new string[] { SOLNOTECNexia.cActionFanMode }) ?? ThermostatUrl(SOLNOTECNexia.cEndpointFan),
                 ActionMethod(fanSetting, new string[] { SOLNOTECNexia.cActionFanMode }),
@@ -665,7 +665,7 @@ namespace SOLNOTEC.Devices
                 zoneApi = zoneValue.ToUpperInvariant();
             }
 
-            JToken emergency = ValueToken(ResolveLevel(SOLNOTECNexia.cSettingEmergencyHeat));
+            JToken emergency = ValueToken(ThermostatSetting(SOLNOTECNexia.cSettingEmergencyHeat));
             emergencyHeat = emergency != null && emergency.ToString().Equals(SOLNOTECNexia.cStateOn, StringComparison.OrdinalIgnoreCase);
 
             acMode = zoneApi.ToLowerInvariant();
@@ -700,7 +700,7 @@ namespace SOLNOTEC.Devices
 
             // The fan lookup must match the one in ConfigureModes and sendFanCommand. With no
             // value reported, the previous fan setting is kept.
-            fanApi = ValueToken(ResolveLevel(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences))?.ToString() ?? fanApi;
+            fanApi = ValueToken(ThermostatSetting(SOLNOTECNexia.cEndpointFan) ?? ThermostatRestriction(SOLNOTECNexia.cApiPreferences))?.ToString() ?? fanApi;
             currentFanMode = ModeName(fanModes, fanApi);
 
             runMode = ValueToken(SchedulingStateRestriction())?.ToString() ?? string.Empty;

@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
         private volatile bool _disposed = false;
         private readonly object _syncRoot = new object();
         private readonly object _syncPoll = new object();
-        private readonly object _syncGraphQL = new object();
+        private readonly object _syncCommand = new object();
         private string _brand = cNexia;
         private string _username = string.Empty;
         private string _password = string.Empty;
@@ -614,8 +614,8 @@ namespace SOLNOTEC.Devices
                     return false;
                 }
 
-                // syncGraphQL serializes fetches against command actions
-                lock (_syncGraphQL)
+                // syncCommand serializes fetches against command actions
+                lock (_syncCommand)
                 {
                     foreach (string id in ids)
                     {
@@ -920,7 +920,7 @@ namespace SOLNOTEC.Devices
                 bool force = string.Equals(signal, "cForceUpdate", StringComparison.OrdinalIgnoreCase);
                 // Commands share this lock with UpdateDevices, so a command never interleaves with
                 // a poll's location fetches.
-                lock (_syncGraphQL)
+                lock (_syncCommand)
                 {
                     JObject answer = Request(label, () => _api.postJSON<JObject>(path,
                         new Dictionary<string, object>

@@ -903,21 +903,21 @@ namespace SOLNOTEC.Devices
         #region Action
         // Sends a command to a thermostat through its remote function URL
         // Command (and ultimate failure) is separated from the polling
-        internal bool Action(NexiaHVAC device, string label, string label2, string signal, object value)
+        internal bool Action(NexiaHVAC device, string label, string url, string method, object value)
         {
-            onConsole?.Invoke("SOLNOTECNexia.Action(device=" + device?.Name + " - " + label + " - " + label2);
+            onConsole?.Invoke("SOLNOTECNexia.Action(device=" + device?.Name + " - " + label + " - " + url);
             // Supports a show command on a device that has no matching actions
-            if (string.IsNullOrEmpty(label2))
+            if (string.IsNullOrEmpty(url))
             {
                 // With no function URL there is nothing to send, and the command reports false.
                 return false;
             }
             try
             {
-                string path = APIPath(label2);
-                // The "cForceUpdate" signal sends value 1 with the argument. Every other signal
+                string path = APIPath(url);
+                // The "cForceUpdate" method sends value 1 with the argument. Every other method
                 // sends 0.
-                bool force = string.Equals(signal, "cForceUpdate", StringComparison.OrdinalIgnoreCase);
+                bool force = string.Equals(method, "cForceUpdate", StringComparison.OrdinalIgnoreCase);
                 // Commands share this lock with UpdateDevices, so a command never interleaves with
                 // a poll's location fetches.
                 lock (_syncCommand)

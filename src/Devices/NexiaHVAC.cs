@@ -215,14 +215,13 @@ namespace SOLNOTEC.Devices
             // Zone limits take precedence over thermostat limits. Defaults are 0.5/1.5 for Celsius
             // and 1/3 for Fahrenheit as increment/deadband, plus the ranges below.
             JObject levels = ZoneRestriction(SOLNOTECNexia.cApiAvailableZoneLevels) ?? ThermostatRestriction(SOLNOTECNexia.cApiAvailableZoneLevels);
-            bool celsius = isCentigrade;
-            increment = ToDouble(levels?[SOLNOTECNexia.cAPIIncrement]) ?? (celsius ? 0.5 : 1);
-            deadband = ToDouble(levels?[SOLNOTECNexia.cAPIDeadBand]) ?? (celsius ? 1.5 : 3);
+            increment = ToDouble(levels?[SOLNOTECNexia.cAPIIncrement]) ?? (isCentigrade ? 0.5 : 1);
+            deadband = ToDouble(levels?[SOLNOTECNexia.cAPIDeadBand]) ?? (isCentigrade ? 1.5 : 3);
 
-            heat.min = ToDouble(levels?[SOLNOTECNexia.cAPIHeatMin]) ?? (celsius ? 13 : 55);
-            heat.max = ToDouble(levels?[SOLNOTECNexia.cAPIHeatMax]) ?? (celsius ? 32 : 90);
-            cool.min = ToDouble(levels?[SOLNOTECNexia.cAPICoolMin]) ?? (celsius ? 16 : 60);
-            cool.max = ToDouble(levels?[SOLNOTECNexia.cAPICoolMax]) ?? (celsius ? 37 : 99);
+            heat.min = ToDouble(levels?[SOLNOTECNexia.cAPIHeatMin]) ?? (isCentigrade ? 13 : 55);
+            heat.max = ToDouble(levels?[SOLNOTECNexia.cAPIHeatMax]) ?? (isCentigrade ? 32 : 90);
+            cool.min = ToDouble(levels?[SOLNOTECNexia.cAPICoolMin]) ?? (isCentigrade ? 16 : 60);
+            cool.max = ToDouble(levels?[SOLNOTECNexia.cAPICoolMax]) ?? (isCentigrade ? 37 : 99);
             heat.step = increment;
             cool.step = increment;
             // Auto covers the union of the heat and cool ranges.
@@ -539,14 +538,13 @@ namespace SOLNOTEC.Devices
         public override void setAutoTemp(double temp)
         {
             onConsole?.Invoke(string.Format("NexiaHVAC {0}.setAutoTemp {1} zone:{2}", Name, temp, zoneApi));
-            string zone = zoneApi;
             // Cool uses the cool setpoint, auto moves both setpoints, and every other zone value
             // moves the heat setpoint.
-            if (zone == SOLNOTECNexia.cEndpointCool)
+            if (zoneApi == SOLNOTECNexia.cEndpointCool)
             {
                 setCoolTemp(temp);
             }
-            else if (zone == SOLNOTECNexia.cEndpointAuto)
+            else if (zoneApi == SOLNOTECNexia.cEndpointAuto)
             {
                 // The half-span is the larger of the current setpoint gap and the deadband, halved
                 // and rounded up to a whole increment, so the pair never sits closer than the

@@ -95,9 +95,9 @@ namespace SOLNOTEC.Devices
                 // applies.
                 if (!Brands.ContainsKey(_brand))
                 {
-                    return (Brands[cNexia])[1];
+                    return Brands[cNexia][1];
                 }
-                return (Brands[_brand])[1];
+                return Brands[_brand][1];
             }
         }
 
@@ -360,7 +360,7 @@ namespace SOLNOTEC.Devices
 
             _api.AddDefaultHeader("X-Nexia-3rd-Party-Id", "ios");
             // Per-brand key header
-            _api.AddDefaultHeader("X-MobileId", (Brands[_brand])[0]);
+            _api.AddDefaultHeader("X-MobileId", Brands[_brand][0]);
             // Supplies authorization headers
             _api.AddDefaultHeader("X-Nexia-Authorization", _accessToken);
             // Empty tokens are sent as empty headers during the token request itself.
@@ -508,9 +508,9 @@ namespace SOLNOTEC.Devices
             Uri parsed;
             if (Uri.TryCreate(url ?? string.Empty, UriKind.Absolute, out parsed))
             {
-                return parsed.PathAndQuery.TrimStart(new char[] { '/' });
+                return parsed.PathAndQuery.TrimStart('/');
             }
-            return (url ?? string.Empty).TrimStart(new char[] { '/' });
+            return (url ?? string.Empty).TrimStart('/');
         }
 
         // Wraps a request, optionally holding the account lock
@@ -634,18 +634,18 @@ namespace SOLNOTEC.Devices
                         }
 
                         // Supplies the list of thermostats encapsulated by the location
-                        JToken location = locations.FirstOrDefault((JToken item) =>
+                        JToken location = locations.FirstOrDefault(item =>
                             (item?["locId"]?.ToString() ?? string.Empty).Contains("device"))?["location"];
                         JArray devices = location as JArray;
-                        if (!(location is JArray))
+                        if (devices == null)
                         {
                             devices = (location as JObject)?["devices"] as JArray;
                         }
                         if (devices != null)
                         {
-                            foreach (JObject function in Flatten(devices))
+                            foreach (JObject device in Flatten(devices))
                             {
-                                LocationRead(function);
+                                LocationRead(device);
                             }
                         }
                     }
@@ -891,7 +891,7 @@ namespace SOLNOTEC.Devices
                 thermostats = Devices.Values.ToList();
             }
             // Only available units are changed, so repeated calls report each unit once.
-            foreach (NexiaHVAC device in thermostats.Where((NexiaHVAC item) => item.isAvailable))
+            foreach (NexiaHVAC device in thermostats.Where(item => item.isAvailable))
             {
                 device.isAvailable = false;
                 onUpdate?.Invoke(device);

@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                // ApplyToken splits this on '|' by position: uuid, access token, refresh token,
+                // ApplyToken splits this on TOKEN_SEPARATOR by position: uuid, access token, refresh token,
                 // username. The field order must match those indices.
                 return _uuid + TOKEN_SEPARATOR + _accessToken + TOKEN_SEPARATOR + _refreshToken +
                     TOKEN_SEPARATOR + _username;
@@ -312,7 +312,7 @@ namespace SOLNOTEC.Devices
         private void ApplyToken(string token, string username)
         {
             onConsole?.Invoke("SOLNOTECNexia.ApplyToken(username=" + username);
-            string[] parts = (token ?? string.Empty).Trim().Split(new char[] { '|' });
+            string[] parts = (token ?? string.Empty).Trim().Split(TOKEN_SEPARATOR.ToCharArray());
             // Stored tokens are reused only when the fourth field names the same user, compared
             // case-insensitively. The uuid in the first field is always taken. An empty token
             // leaves the uuid empty, and OpenSession then creates a new one.

@@ -104,7 +104,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void ValueText_ToDouble_Round_AndFlatten()
+        public void DeviceKey_ToDouble_Round_AndFlatten()
         {
             JObject thermostat = JObject.Parse("{'id':123}");
             Assert.Equal("123_1", NexiaHVAC.DeviceKey(thermostat, JObject.Parse("{'id':1}")));

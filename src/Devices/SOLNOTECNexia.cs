@@ -80,8 +80,8 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                // ApplyToken splits this on TOKEN_SEPARATOR by position: uuid, access token, refresh token,
-                // username. The field order must match those indices.
+                // ApplyToken splits this on TOKEN_SEPARATOR by position: uuid, access token, refresh
+                // token, username. The field order must match those indices.
                 return _uuid + TOKEN_SEPARATOR + _accessToken + TOKEN_SEPARATOR + _refreshToken +
                     TOKEN_SEPARATOR + _username;
             }
@@ -694,7 +694,7 @@ namespace SOLNOTEC.Devices
             }
             bool add;
             // Creation is done under the Devices lock so two reads of the same key cannot add it
-            // twice. Update runs after the lock is released.
+            // twice. ApplyState runs after the lock is released.
             lock (Devices)
             {
                 add = !Devices.TryGetValue(key, out device);
@@ -710,7 +710,7 @@ namespace SOLNOTEC.Devices
             // Applies the remote function data to the new or existing device
             bool changed = device.ApplyState(remoteData, remoteFn);
 
-            // A new device is reported only through onAdd, even when Update also reported a
+            // A new device is reported only through onAdd, even when ApplyState also reported a
             // change.
             if (add)
             {
@@ -747,7 +747,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
             }
-            // Any answer not applied here, including one that Update finds unchanged, triggers a
+            // Any answer not applied here, including one that ApplyState finds unchanged, triggers a
             // recovery poll in 7 seconds.
             EnableRetry();
         }
